@@ -17,7 +17,8 @@ namespace LibreHardwareMonitor.Hardware
         }
 
         /// <summary>
-        /// The trimmed text of a file, or null when it cannot be read.
+        /// The trimmed text of a file below the root (or at an absolute path), or null when it
+        /// cannot be read.
         /// </summary>
         internal static string ReadText(string relative)
         {
@@ -52,7 +53,7 @@ namespace LibreHardwareMonitor.Hardware
         {
             Directory = directory;
             Folder = Path.GetFileName(directory);
-            Name = ReadOrEmpty(Path.Combine(directory, "name"));
+            Name = SystemFiles.ReadText(Path.Combine(directory, "name")) ?? "";
             Kind = Array.IndexOf(CpuChips, Name) >= 0 ? ChipKind.Cpu : Array.IndexOf(GpuChips, Name) >= 0 ? ChipKind.Gpu : ChipKind.Other;
             Sensors = new List<FileSensor>();
         }
@@ -104,23 +105,11 @@ namespace LibreHardwareMonitor.Hardware
                 SensorType type = kind == "temp" ? SensorType.Temperature : kind == "fan" ? SensorType.Fan : kind == "in" ? SensorType.Voltage : SensorType.Power;
                 // Temperatures are in millidegrees, voltages in millivolts, power in microwatts.
                 double divisor = kind == "temp" || kind == "in" ? 1000.0 : kind == "power" ? 1000000.0 : 1.0;
-                string label = ReadOrEmpty(Path.Combine(Directory, prefix + "_label"));
+                string label = SystemFiles.ReadText(Path.Combine(Directory, prefix + "_label")) ?? "";
                 string name = label.Length > 0 ? label : type + " #" + number;
                 string path = input.Value;
-                string identifier = owner + "/" + Folder + "/" + type.ToString().ToLowerInvariant() + "/" + number;
-                Sensors.Add(new FileSensor(name, type, new Identifier(identifier.Substring(1)), () => SystemFiles.ReadScaled(path, divisor)));
-            }
-        }
-
-        private static string ReadOrEmpty(string path)
-        {
-            try
-            {
-                return File.ReadAllText(path).Trim();
-            }
-            catch (Exception exception) when (exception is IOException || exception is UnauthorizedAccessException)
-            {
-                return "";
+                var identifier = new Identifier(owner.ToString().Substring(1), Folder, type.ToString().ToLowerInvariant(), number);
+                Sensors.Add(new FileSensor(name, type, identifier, () => SystemFiles.ReadScaled(path, divisor)));
             }
         }
     }

@@ -75,8 +75,7 @@ namespace LibreHardwareMonitor.Hardware.Gpu
 
         private string ReadDevice(string file)
         {
-            string path = Path.Combine(_chip.Directory, "device", file);
-            return File.Exists(path) ? File.ReadAllText(path).Trim() : null;
+            return SystemFiles.ReadText(Path.Combine(_chip.Directory, "device", file));
         }
     }
 }
