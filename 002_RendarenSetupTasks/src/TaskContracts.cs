@@ -26,7 +26,6 @@ namespace Rendaren.SetupTasks {
         public static readonly TaskSlot Retired = new TaskSlot("LANMEVIA.RENDARENDesktop.Elevated");
         private TaskSlot(string name) { Name = name; }
         public string Name { get; private set; }
-        public override string ToString() { return Name; }
     }
 
     /// <summary>
