@@ -100,7 +100,7 @@ namespace LibreHardwareMonitor.Hardware
                 }
                 else
                 {
-                    superIo.Add(new SensorNode(HardwareType.SuperIO, chip.Name, new Identifier("lpc", chip.Folder), chip.Sensors, null, null));
+                    superIo.Add(new SensorNode(HardwareType.SuperIO, chip.Name, chip.Owner, chip.Sensors, null, null));
                 }
             }
             if (IsCpuEnabled)

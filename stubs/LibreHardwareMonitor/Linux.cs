@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 
 namespace LibreHardwareMonitor.Hardware
@@ -55,6 +56,8 @@ namespace LibreHardwareMonitor.Hardware
             Folder = Path.GetFileName(directory);
             Name = SystemFiles.ReadText(Path.Combine(directory, "name")) ?? "";
             Kind = Array.IndexOf(CpuChips, Name) >= 0 ? ChipKind.Cpu : Array.IndexOf(GpuChips, Name) >= 0 ? ChipKind.Gpu : ChipKind.Other;
+            // The node the chip's sensors belong to: the CPU, its own GPU, or its own Super I/O.
+            Owner = Kind == ChipKind.Cpu ? new Identifier("cpu", "0") : new Identifier(Kind == ChipKind.Gpu ? "gpu" : "lpc", Folder);
             Sensors = new List<FileSensor>();
         }
 
@@ -62,6 +65,7 @@ namespace LibreHardwareMonitor.Hardware
         internal string Folder { get; private set; }
         internal string Name { get; private set; }
         internal ChipKind Kind { get; private set; }
+        internal Identifier Owner { get; private set; }
         internal List<FileSensor> Sensors { get; private set; }
 
         internal static List<HwmonChip> FindAll()
@@ -77,13 +81,13 @@ namespace LibreHardwareMonitor.Hardware
             foreach (string directory in directories)
             {
                 var chip = new HwmonChip(directory);
-                chip.FindSensors(chip.Kind == ChipKind.Cpu ? new Identifier("cpu", "0") : new Identifier(chip.Kind == ChipKind.Gpu ? "gpu" : "lpc", chip.Folder));
+                chip.FindSensors();
                 chips.Add(chip);
             }
             return chips;
         }
 
-        private void FindSensors(Identifier owner)
+        private void FindSensors()
         {
             var inputs = new SortedDictionary<string, string>(StringComparer.Ordinal);
             foreach (string file in System.IO.Directory.GetFiles(Directory))
@@ -108,7 +112,7 @@ namespace LibreHardwareMonitor.Hardware
                 string label = SystemFiles.ReadText(Path.Combine(Directory, prefix + "_label")) ?? "";
                 string name = label.Length > 0 ? label : type + " #" + number;
                 string path = input.Value;
-                var identifier = new Identifier(owner.ToString().Substring(1), Folder, type.ToString().ToLowerInvariant(), number);
+                var identifier = new Identifier(Owner.ToString().Substring(1), Folder, type.ToString().ToLowerInvariant(), number);
                 Sensors.Add(new FileSensor(name, type, identifier, () => SystemFiles.ReadScaled(path, divisor)));
             }
         }
@@ -141,7 +145,8 @@ namespace LibreHardwareMonitor.Hardware
             {
                 sensors.AddRange(chip.Sensors);
             }
-            string name = CpuInfoValues("model name").Count > 0 ? CpuInfoValues("model name")[0] : "CPU";
+            List<string> models = CpuInfoValues("model name");
+            string name = models.Count > 0 ? models[0] : "CPU";
             return new SensorNode(HardwareType.Cpu, name, identifier, sensors, null, beforeUpdate);
         }
 
@@ -187,9 +192,7 @@ namespace LibreHardwareMonitor.Hardware
                     }
                 }
             }
-            double sum = 0;
-            values.ForEach(value => sum += value);
-            return values.Count == 0 ? (float?)null : (float)(sum / values.Count);
+            return values.Count == 0 ? (float?)null : (float)values.Average();
         }
 
         private static List<string> CpuInfoValues(string key)

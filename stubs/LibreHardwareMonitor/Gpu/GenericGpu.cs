@@ -13,12 +13,11 @@ namespace LibreHardwareMonitor.Hardware.Gpu
         {
             _chip = chip;
             HardwareType = chip.Name == "nouveau" ? HardwareType.GpuNvidia : chip.Name == "amdgpu" || chip.Name == "radeon" ? HardwareType.GpuAmd : HardwareType.GpuIntel;
-            Identifier = new Identifier("gpu", chip.Folder);
         }
 
         public HardwareType HardwareType { get; private set; }
         public string Name { get { return _chip.Name + " " + (Uevent("PCI_SLOT_NAME") ?? _chip.Folder); } }
-        public Identifier Identifier { get; private set; }
+        public Identifier Identifier { get { return _chip.Owner; } }
         public ISensor[] Sensors { get { return _chip.Sensors.ToArray(); } }
         public IHardware[] SubHardware { get { return new IHardware[0]; } }
 
