@@ -117,7 +117,8 @@ namespace Rendaren.SensorHelper {
 		static object DriverInfo(string device) {
 			Dictionary<string,object> info = new Dictionary<string,object>();
 			try {
-				string instance = device.Replace('#', '\\');
+				// The Enum key is the instance path, so a device path loses its prefix and interface class.
+				string instance = Regex.Replace(device.Trim(), @"^\\\\\?\\|[#_\\]\{[0-9A-Fa-f-]+\}$", "").Replace('#', '\\');
 				using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\" + instance)) {
 					string driver = key == null ? null : key.GetValue("Driver") as string;
 					// Unknown Windows driver values can deliberately name "..\" above the display
