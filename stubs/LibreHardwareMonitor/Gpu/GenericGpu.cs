@@ -8,15 +8,19 @@ namespace LibreHardwareMonitor.Hardware.Gpu
     public class GenericGpu : IHardware
     {
         private readonly HwmonChip _chip;
+        private readonly string _uevent;
 
         internal GenericGpu(HwmonChip chip)
         {
             _chip = chip;
+            // The device's PCI identity does not change while it is open, so its uevent is read once.
+            _uevent = ReadDevice("uevent") ?? "";
             HardwareType = chip.Name == "nouveau" ? HardwareType.GpuNvidia : chip.Name == "amdgpu" || chip.Name == "radeon" ? HardwareType.GpuAmd : HardwareType.GpuIntel;
+            Name = chip.Name + " " + (Uevent("PCI_SLOT_NAME") ?? chip.Folder);
         }
 
         public HardwareType HardwareType { get; private set; }
-        public string Name { get { return _chip.Name + " " + (Uevent("PCI_SLOT_NAME") ?? _chip.Folder); } }
+        public string Name { get; private set; }
         public Identifier Identifier { get { return _chip.Owner; } }
         public ISensor[] Sensors { get { return _chip.Sensors.ToArray(); } }
         public IHardware[] SubHardware { get { return new IHardware[0]; } }
@@ -62,7 +66,7 @@ namespace LibreHardwareMonitor.Hardware.Gpu
 
         private string Uevent(string key)
         {
-            foreach (string line in (ReadDevice("uevent") ?? "").Split('\n'))
+            foreach (string line in _uevent.Split('\n'))
             {
                 if (line.StartsWith(key + "=", StringComparison.Ordinal))
                 {
