@@ -89,7 +89,7 @@ namespace LibreHardwareMonitor.Hardware
 
         private void FindSensors()
         {
-            var inputs = new SortedDictionary<string, string>(StringComparer.Ordinal);
+            var inputs = new SortedDictionary<string, Match>(StringComparer.Ordinal);
             foreach (string file in System.IO.Directory.GetFiles(Directory))
             {
                 Match match = Input.Match(Path.GetFileName(file));
@@ -97,21 +97,19 @@ namespace LibreHardwareMonitor.Hardware
                 // power*_average is taken where a chip has no power*_input.
                 if (match.Success && (!inputs.ContainsKey(key) || match.Groups[3].Value == "input"))
                 {
-                    inputs[key] = file;
+                    inputs[key] = match;
                 }
             }
-            foreach (KeyValuePair<string, string> input in inputs)
+            foreach (Match input in inputs.Values)
             {
-                string prefix = Path.GetFileName(input.Value);
-                prefix = prefix.Substring(0, prefix.IndexOf('_'));
-                string kind = input.Key.Substring(0, input.Key.IndexOf('.'));
-                string number = prefix.Substring(kind.Length);
+                string kind = input.Groups[1].Value;
+                string number = input.Groups[2].Value;
                 SensorType type = kind == "temp" ? SensorType.Temperature : kind == "fan" ? SensorType.Fan : kind == "in" ? SensorType.Voltage : SensorType.Power;
                 // Temperatures are in millidegrees, voltages in millivolts, power in microwatts.
                 double divisor = kind == "temp" || kind == "in" ? 1000.0 : kind == "power" ? 1000000.0 : 1.0;
-                string label = SystemFiles.ReadText(Path.Combine(Directory, prefix + "_label")) ?? "";
+                string label = SystemFiles.ReadText(Path.Combine(Directory, kind + number + "_label")) ?? "";
                 string name = label.Length > 0 ? label : type + " #" + number;
-                string path = input.Value;
+                string path = Path.Combine(Directory, input.Value);
                 var identifier = new Identifier(Owner.ToString().Substring(1), Folder, type.ToString().ToLowerInvariant(), number);
                 Sensors.Add(new FileSensor(name, type, identifier, () => SystemFiles.ReadScaled(path, divisor)));
             }
