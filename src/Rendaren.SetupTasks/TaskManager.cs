@@ -208,7 +208,7 @@ namespace Rendaren.SetupTasks {
         private bool RemoveUnsafeDisabledCandidate(TaskRecord task, TaskActionSpec expected, string sid) {
             policy.AssertExactTask(task, expected, sid);
             try { policy.AssertExactSecurity(task); return false; }
-            catch (Exception valueError) { if (task.Enabled || task.DefinitionEnabled) throw new InvalidOperationException("Refusing to recover an enabled RENDAREN task with an untrusted security descriptor.", valueError); }
+            catch (Exception securityError) { if (task.Enabled || task.DefinitionEnabled) throw new InvalidOperationException("Refusing to recover an enabled RENDAREN task with an untrusted security descriptor.", securityError); }
             Reconnect();
             TaskRecord current = backend.Read(TaskSlot.Current);
             if (current == null) return true;
