@@ -774,8 +774,8 @@ namespace Rendaren.SensorHelper {
             response["id"] = id;
             response["backend"] = "LibreHardwareMonitor";
             response["backend_version"] = _monitor.BackendVersion;
-            response["sensor_revision"] = "amd-temperature-1";
-            response["diagnostic_revision"] = "sensor-diagnostics-1";
+            response["sensor_revision"] = AmdTemperatureWorker.Revision;
+            response["diagnostic_revision"] = SensorDiagnostics.Revision;
             response["helper_run_id"] = SensorDiagnostics.RunId;
             response["sample_sequence"] = SensorDiagnostics.SampleSequence;
             response["access"] = CreateAccessProtocolObject();
