@@ -634,9 +634,7 @@ namespace Rendaren.SensorHelper {
             access["pawnio_service_activation_status"] =
                 _pawnIoServiceActivationStatus;
             access["pawnio_service_activation_win32_error"] =
-                _pawnIoServiceActivationWin32Error.HasValue
-                    ? (object)_pawnIoServiceActivationWin32Error.Value
-                    : null;
+                _pawnIoServiceActivationWin32Error;
             access["pawnio_service_activation_elapsed_ms"] =
                 _pawnIoServiceActivationElapsedMilliseconds;
             access["pawnio_last_probe_trigger"] = _lastPawnIoProbeTrigger;
